@@ -68,4 +68,165 @@ namespace RenbeTor.IWS.FileLink {
   [EditorBrowsable(EditorBrowsableState.Never)]
   public delegate void _InternalOnFileWriteErrorRemote(Int32 ErrorID, string Msg, ref bool Handled);
 
+  [Guid("DEEB4478-2AF0-41c9-B336-D5EC28753800")]
+  [ComVisible(true)]
+  public enum PreferenceType
+  {
+    /// <summary>
+    /// Global is implicitly 0 and CurrentUser 1; COM clients pass these numbers, so reordering or
+    /// inserting members changes what they select.
+    /// </summary>
+    Global,
+    CurrentUser,
+  };
+
+  /// <summary>
+  /// Settings interface
+  /// </summary>
+  [Guid("5E1F3BEA-232F-4df9-8EF5-4EAB76350553")]
+  [ComVisible(true)]
+  [EditorBrowsable(EditorBrowsableState.Never)]
+  public interface IPreferences
+  {
+
+    /// <summary>
+    /// Dispatch IDs identify each property to late-bound COM clients; keep each number fixed when
+    /// adding, removing or reordering members.
+    /// </summary>
+    [DispId(1)]
+    String EXTFileExtension
+    {
+      get;
+      set;
+    }
+
+    [DispId(2)]
+    Boolean EXTInterpAdded
+    {
+      get;
+      set;
+    }
+
+    [DispId(3)]
+    Boolean EXTTestRecorded
+    {
+      get;
+      set;
+    }
+
+    [DispId(4)]
+    Boolean EXTTestUpdated
+    {
+      get;
+      set;
+    }
+
+    [DispId(5)]
+    String FileOutputDirectory
+    {
+      get;
+      set;
+    }
+
+    [DispId(6)]
+    String FileOutputPattern
+    {
+      get;
+      set;
+    }
+
+    [DispId(7)]
+    String FileOutputDateFormat
+    {
+      get;
+      set;
+    }
+
+    [DispId(8)]
+    String FileOutputDelimiter
+    {
+      get;
+      set;
+    }
+
+    [DispId(9)]
+    Boolean TFLInterpAdded
+    {
+      get;
+      set;
+    }
+
+    [DispId(10)]
+    Boolean TFLTestRecorded
+    {
+      get;
+      set;
+    }
+
+    [DispId(11)]
+    Boolean TFLTestUpdated
+    {
+      get;
+      set;
+    }
+
+    [DispId(12)]
+    Boolean XMLInterpAdded
+    {
+      get;
+      set;
+    }
+
+    [DispId(13)]
+    Boolean XMLTestRecorded
+    {
+      get;
+      set;
+    }
+
+    [DispId(14)]
+    Boolean XMLTestUpdated
+    {
+      get;
+      set;
+    }
+
+    /// <summary>
+    /// Hidden from COM, so only managed callers can read or set Seq.
+    /// </summary>
+    [ComVisible(false)]
+    int Seq
+    {
+      get;
+      set;
+    }
+
+  }
+
+  [Guid("4ABC6340-8344-4bb0-B068-4E6EA8781BF4")]
+  [ComVisible(true)]
+  [EditorBrowsable(EditorBrowsableState.Never)]
+  public interface IConfiguration
+  {
+
+    [DispId(1)]
+    IPreferences Preferences
+    {
+      get;
+      set;
+    }
+
+    [DispId(2)]
+    void LoadPreferences();
+
+    /// <summary>
+    /// The argument picks whether the current preferences are stored globally or for the current
+    /// user.
+    /// </summary>
+    [DispId(3)]
+    void SavePreferences(PreferenceType PreferenceType);
+
+    [DispId(4)]
+    void LoadPreferencesByType(PreferenceType PreferenceType);
+  }
 }

@@ -49,9 +49,9 @@ namespace RenbeTor.IWS.FileLink
             map.Add("typeFilterLevel", "Low");
             map.Add("authorizedGroup", account.Value);
 
-            clientIpcChannel = new IpcChannel(map, new BinaryClientFormatterSinkProvider(map, null), new BinaryServerFormatterSinkProvider(map, null));
+            clientIpcChannel = new IpcChannel(map, new BinaryClientFormatterSinkProvider(), new BinaryServerFormatterSinkProvider());
             
-            ChannelServices.RegisterChannel(clientIpcChannel, true);
+            ChannelServices.RegisterChannel(clientIpcChannel, Type.GetType("Mono.Runtime") == null);
 
             remotableClass = (_RemotableClass)Activator.GetObject(typeof(_RemotableClass), "ipc://" + IPC_PORTNAME + System.Diagnostics.Process.GetCurrentProcess().SessionId.ToString() + "/RemotableType");
 

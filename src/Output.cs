@@ -57,6 +57,33 @@ namespace RenbeTor.IWS.FileLink
             return null;
         }
 
+        private void MDWConnect()
+        {
+            try
+            {
+                mdw = Marshal.GetActiveObject("CCMDW.MDW");
+                MDWClass = (CCMDW.MDWClass)Marshal.CreateWrapperOfType(mdw, typeof(CCMDW.MDWClass));
+            }
+            catch
+            {
+                MDWClass = new CCMDW.MDWClass();
+            }
+
+            m_delegateOnQuit = new CCMDW._ApplicationEvents_OnQuitEventHandler(MDW_OnQuit);
+            m_delegateOnSelectPatient = new CCMDW._ApplicationEvents_OnSelectPatientEventHandler(MDW_OnSelectPatient);
+            m_delegateOnSelectTest = new CCMDW._ApplicationEvents_OnSelectTestEventHandler(MDW_OnSelectTest);
+            m_delegateOnNewInterpretation = new CCMDW._ApplicationEvents_OnNewInterpretationEventHandler(MDW_OnNewInterpretation);
+            m_delegateOnNewTest = new CCMDW._ApplicationEvents_OnNewTestEventHandler(MDW_OnNewTest);
+            m_delegateOnUpdateTest = new CCMDW._ApplicationEvents_OnUpdateTestEventHandler(MDW_OnUpdateTest);
+
+            MDWClass.OnQuit += m_delegateOnQuit;
+            MDWClass.OnSelectPatient += m_delegateOnSelectPatient;
+            MDWClass.OnSelectTest += m_delegateOnSelectTest;
+            MDWClass.OnNewInterpretation += m_delegateOnNewInterpretation;
+            MDWClass.OnNewTest += m_delegateOnNewTest;
+            MDWClass.OnUpdateTest += m_delegateOnUpdateTest;
+        }
+
         private void MDWRelease()
         {
             if (MDWClass != null)
