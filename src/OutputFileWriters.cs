@@ -86,7 +86,7 @@ namespace RenbeTor.IWS.FileLink
                 }
             }
 
-            FileList = Array.FindAll(Written, File => File != null);
+            FileList = Array.FindAll(Written, Name => Name != null);
         }
 
         private void WriteImage(string Extension, string ImagePath)

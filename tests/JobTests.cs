@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Runtime.Remoting;
 using System.Threading;
 using CcBase;
@@ -172,10 +171,10 @@ namespace Tests
                 Caller caller = new Caller();
                 caller.Handler.WriteSelectedFiles();
                 string[] files = caller.Wait().Files;
-                for (int i = 0; i < 100 && !File.Exists(script + ".out"); i++)
+                string output = script + ".out";
+                for (int i = 0; i < 100 && !(File.Exists(output) && File.ReadAllLines(output).Length == files.Length); i++)
                     Thread.Sleep(100);
-                Thread.Sleep(200);
-                Assert.Equal(files, File.ReadAllLines(script + ".out"));
+                Assert.Equal(files, File.ReadAllLines(output));
             }
             finally
             {
