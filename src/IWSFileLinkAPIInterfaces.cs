@@ -63,7 +63,7 @@ namespace RenbeTor.IWS.FileLink {
   public delegate void _InternalOnFileWriteStartedRemote();
   [ComVisible(false)]
   [EditorBrowsable(EditorBrowsableState.Never)]
-  public delegate void _InternalOnFileWriteCompletedRemote(string[] FileList);
+  public delegate void _InternalOnFileWriteCompletedRemote(ref string[] FileList);
   [ComVisible(false)]
   [EditorBrowsable(EditorBrowsableState.Never)]
   public delegate void _InternalOnFileWriteErrorRemote(Int32 ErrorID, string Msg, ref bool Handled);

@@ -77,7 +77,7 @@ namespace RenbeTor.IWS.FileLink
             }
         }
 
-        void remotableClassWrapper_WrapperFileWriteCompletedRemote(string[] FileList)
+        void remotableClassWrapper_WrapperFileWriteCompletedRemote(ref string[] FileList)
         {
             if (FileWriteCompleted != null)
             {

@@ -132,7 +132,8 @@ namespace RenbeTor.IWS.FileLink
             Thread Thre = new Thread(TS);
             Thre.IsBackground = true;
 
-            Thre.Start(Test);
+            Thre.Start(new object[] { Test, m_bImage, m_bTFL, m_bXML });
+            m_bImage = m_bTFL = m_bXML = true;
         }
 
         private static readonly object m_StateLock = new Object();
@@ -140,6 +141,7 @@ namespace RenbeTor.IWS.FileLink
         private void WriteFilesEx(object Test)
         {
             bool pass = false;
+            object[] Request = (object[])Test;
 
             lock (m_StateLock)
             {
@@ -183,7 +185,7 @@ namespace RenbeTor.IWS.FileLink
                     }
 
                     #region Processing
-                    WriteFiles((CcBase.ITest)Test);
+                    WriteFiles((CcBase.ITest)Request[0], (bool)Request[1], (bool)Request[2], (bool)Request[3]);
                     #endregion
 
                     if (_X2 != null)
@@ -211,7 +213,7 @@ namespace RenbeTor.IWS.FileLink
                                 {
                                     handlerInstance = del as _InternalOnFileWriteCompletedRemote;
 
-                                    handlerInstance(FileList);
+                                    handlerInstance(ref FileList);
                                 }
                                 catch
                                 {
@@ -333,6 +335,7 @@ namespace RenbeTor.IWS.FileLink
                 if (regVal != null)
                 {
                     sRunAfterProgram = Convert.ToString(regVal.GetValue("RunAfterProgram", ""));
+                    regVal.Close();
                 }
             }
             catch (Exception)
@@ -390,6 +393,8 @@ namespace RenbeTor.IWS.FileLink
                         ExceptionObject.GetType(), ExceptionObject.ToString());
                 eventLogItem.WriteEntry(message, EventLogEntryType.Error);
             }
+
+            eventLogItem.Dispose();
         }
 
         #endregion
@@ -581,6 +586,7 @@ namespace RenbeTor.IWS.FileLink
             }
             catch (Exception ex)
             {
+                regKey.Close();
                 throw new Exception("Unable to get value(s) from the registry", ex);
             }
         }

@@ -26,7 +26,7 @@ namespace RenbeTor.IWS.FileLink
             Configuration = new Configuration();
         }
 
-        protected void WriteFiles(CcBase.ITest Test)
+        protected void WriteFiles(CcBase.ITest Test, bool Image, bool TFL, bool XML)
         {
             FileList = new string[0];
 
@@ -62,13 +62,13 @@ namespace RenbeTor.IWS.FileLink
             string BasePath = Path.Combine(FileOutputDirectory, FormattedFileName);
             string[] Written = new string[3];
 
-            if (m_bImage && !string.IsNullOrEmpty(Prefs.EXTFileExtension))
+            if (Image && !string.IsNullOrEmpty(Prefs.EXTFileExtension))
             {
                 Written[0] = BasePath + "." + Prefs.EXTFileExtension.ToLowerInvariant();
                 WriteImage(Prefs.EXTFileExtension, Written[0]);
             }
 
-            if (m_bTFL)
+            if (TFL)
             {
                 Written[1] = BasePath + ".tfl";
                 string Delimiter = Prefs.FileOutputDelimiter;
@@ -77,7 +77,7 @@ namespace RenbeTor.IWS.FileLink
                     string.Join(Delimiter, Data.PatientID, Data.LastName, Data.FirstName, Data.TestType, Data.TestDate, Data.Interpretation) });
             }
 
-            if (m_bXML)
+            if (XML)
             {
                 Written[2] = BasePath + ".xml";
                 using (StreamWriter Writer = new StreamWriter(Written[2]))

@@ -26,11 +26,11 @@ namespace RenbeTor.IWS.FileLink
 
         public event _InternalOnFileWriteCompletedRemote WrapperFileWriteCompletedRemote;
 
-        public void WrapperFileWriteCompletedHandler(string[] FileList)
+        public void WrapperFileWriteCompletedHandler(ref string[] FileList)
         {
             if (WrapperFileWriteCompletedRemote != null)
             {
-                WrapperFileWriteCompletedRemote(FileList);
+                WrapperFileWriteCompletedRemote(ref FileList);
             }
         }
 
