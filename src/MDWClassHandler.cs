@@ -57,13 +57,13 @@ namespace RenbeTor.IWS.FileLink
 
             remotableClassWrapper = new RemotableClassWrapper();
 
-            remotableClass._X1 += new _InternalOnFileWriteStartedRemote(remotableClassWrapper.WrapperFileWriteStartedHandler);
+            remotableClass.FileWriteStarted += new _InternalOnFileWriteStartedRemote(remotableClassWrapper.WrapperFileWriteStartedHandler);
             remotableClassWrapper.WrapperFileWriteStartedRemote += new _InternalOnFileWriteStartedRemote(remotableClassWrapper_WrapperFileWriteStartedRemote);
 
-            remotableClass._X2 += new _InternalOnFileWriteCompletedRemote(remotableClassWrapper.WrapperFileWriteCompletedHandler);
+            remotableClass.FileWriteCompleted += new _InternalOnFileWriteCompletedRemote(remotableClassWrapper.WrapperFileWriteCompletedHandler);
             remotableClassWrapper.WrapperFileWriteCompletedRemote += new _InternalOnFileWriteCompletedRemote(remotableClassWrapper_WrapperFileWriteCompletedRemote);
 
-            remotableClass._X3 += new _InternalOnFileWriteErrorRemote(remotableClassWrapper.WrapperFileWriteErrorHandler);
+            remotableClass.FileWriteError += new _InternalOnFileWriteErrorRemote(remotableClassWrapper.WrapperFileWriteErrorHandler);
             remotableClassWrapper.WrapperFileWriteErrorRemote += new _InternalOnFileWriteErrorRemote(remotableClassWrapper_WrapperFileWriteErrorRemote);
         }
     

@@ -26,9 +26,9 @@ namespace RenbeTor.IWS.FileLink
 
         #region Instance Methods
 
-        public event _InternalOnFileWriteStartedRemote _X1;
-        public event _InternalOnFileWriteErrorRemote _X3;
-        public event _InternalOnFileWriteCompletedRemote _X2;
+        public event _InternalOnFileWriteStartedRemote FileWriteStarted;
+        public event _InternalOnFileWriteErrorRemote FileWriteError;
+        public event _InternalOnFileWriteCompletedRemote FileWriteCompleted;
 
         public _RemotableClass()
         {
@@ -147,14 +147,14 @@ namespace RenbeTor.IWS.FileLink
             {
                 try
                 {
-                    if (_X1 != null)
+                    if (FileWriteStarted != null)
                     {
                         Delegate[] eventHandlers = null;
 
                         try
                         {
                             //defend against an asynchronous unsubscription between this line and the next
-                            eventHandlers = _X1.GetInvocationList();
+                            eventHandlers = FileWriteStarted.GetInvocationList();
                         }
                         catch (MemberAccessException ex)
                         {
@@ -178,7 +178,7 @@ namespace RenbeTor.IWS.FileLink
                                 catch
                                 {
                                     //remove the errant delegate and continue
-                                    _X1 -= handlerInstance;
+                                    FileWriteStarted -= handlerInstance;
                                 }
                             }
                         }
@@ -188,13 +188,13 @@ namespace RenbeTor.IWS.FileLink
                     WriteFiles((CcBase.ITest)Request[0], (bool)Request[1], (bool)Request[2], (bool)Request[3]);
                     #endregion
 
-                    if (_X2 != null)
+                    if (FileWriteCompleted != null)
                     {
                         Delegate[] eventHandlers = null;
                         try
                         {
                             //defend against an asynchronous unsubscription between this line and the next
-                            eventHandlers = _X2.GetInvocationList();
+                            eventHandlers = FileWriteCompleted.GetInvocationList();
                         }
                         catch (MemberAccessException ex)
                         {
@@ -218,7 +218,7 @@ namespace RenbeTor.IWS.FileLink
                                 catch
                                 {
                                     //remove the errant delegate and continue
-                                    _X2 -= handlerInstance;
+                                    FileWriteCompleted -= handlerInstance;
                                 }
                             }
                         }
@@ -226,13 +226,13 @@ namespace RenbeTor.IWS.FileLink
                 }
                 catch (ApplicationException ex)
                 {
-                    if (_X3 != null)
+                    if (FileWriteError != null)
                     {
                         Delegate[] eventHandlers = null;
                         try
                         {
                             //defend against an asynchronous unsubscription between this line and the next
-                            eventHandlers = _X3.GetInvocationList();
+                            eventHandlers = FileWriteError.GetInvocationList();
                         }
                         catch (MemberAccessException ex1)
                         {
@@ -256,7 +256,7 @@ namespace RenbeTor.IWS.FileLink
                                 catch
                                 {
                                     //remove the errant delegate and continue
-                                    _X3 -= handlerInstance;
+                                    FileWriteError -= handlerInstance;
                                 }
                             }
                         }
@@ -264,13 +264,13 @@ namespace RenbeTor.IWS.FileLink
                 }
                 catch (Exception ex)
                 {
-                    if (_X3 != null)
+                    if (FileWriteError != null)
                     {
                         Delegate[] eventHandlers = null;
                         try
                         {
                             //defend against an asynchronous unsubscription between this line and the next
-                            eventHandlers = _X3.GetInvocationList();
+                            eventHandlers = FileWriteError.GetInvocationList();
                         }
                         catch (MemberAccessException)
                         {
@@ -291,7 +291,7 @@ namespace RenbeTor.IWS.FileLink
                                 catch
                                 {
                                     //remove the errant delegate and continue
-                                    _X3 -= handlerInstance;
+                                    FileWriteError -= handlerInstance;
                                 }
                             }
                         }
