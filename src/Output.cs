@@ -309,7 +309,7 @@ namespace RenbeTor.IWS.FileLink
                 finally
                 {
                     //launch any app if present
-                    DemonSpawnedApp(FileList);
+                    LaunchRunAfterProgram(FileList);
 
                     //reset class variables
                     FileOutputDirectory = "";
@@ -322,7 +322,7 @@ namespace RenbeTor.IWS.FileLink
             }
         }
 
-        void DemonSpawnedApp(string[] FileList)
+        void LaunchRunAfterProgram(string[] FileList)
         {
             RegistryKey regVal = null;
             string sRunAfterProgram = "";
