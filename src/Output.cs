@@ -128,20 +128,19 @@ namespace RenbeTor.IWS.FileLink
 
         private void WriteSelectedFiles(CcBase.ITest Test)
         {
-            ParameterizedThreadStart TS = new ParameterizedThreadStart(WriteFilesEx);
-            Thread Thre = new Thread(TS);
-            Thre.IsBackground = true;
+            Thread WriterThread = new Thread(new ParameterizedThreadStart(WriteFilesEx));
+            WriterThread.IsBackground = true;
 
-            Thre.Start(new object[] { Test, m_bImage, m_bTFL, m_bXML });
+            WriterThread.Start(new object[] { Test, m_bImage, m_bTFL, m_bXML });
             m_bImage = m_bTFL = m_bXML = true;
         }
 
         private static readonly object m_StateLock = new Object();
 
-        private void WriteFilesEx(object Test)
+        private void WriteFilesEx(object State)
         {
             bool pass = false;
-            object[] Request = (object[])Test;
+            object[] Request = (object[])State;
 
             lock (m_StateLock)
             {
