@@ -313,10 +313,6 @@ namespace RenbeTor.IWS.FileLink
                     //reset class variables
                     FileOutputDirectory = "";
                     FormattedFileName = "";
-
-                    m_bImage = true;
-                    m_bTFL = true;
-                    m_bXML = true;
                 }
             }
         }
